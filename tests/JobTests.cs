@@ -40,9 +40,14 @@ public class JobTests
         }
     }
 
+    private static (int code, string output, string error) Extract(string folder, string root)
+    {
+        return Run(Path.Combine(Bin, Setup), "--extract-for-test \"" + root + "\"", folder);
+    }
+
     private static string Install(string folder, string root)
     {
-        var result = Run(Path.Combine(Bin, Setup), "--extract-for-test \"" + root + "\"", folder);
+        var result = Extract(folder, root);
         Assert.True(result.code == 0, result.error);
         return result.output;
     }
@@ -65,11 +70,11 @@ public class JobTests
         string folder = Folder(), root = Path.Combine(folder, "root");
         string version = Path.GetDirectoryName(Install(folder, root));
         File.WriteAllText(Path.Combine(version, "stray.txt"), "");
-        var stray = Run(Path.Combine(Bin, Setup), "--extract-for-test \"" + root + "\"", folder);
+        var stray = Extract(folder, root);
         Assert.Equal((1, "Unexpected payload files."), (stray.code, stray.error));
         File.Delete(Path.Combine(version, "stray.txt"));
         File.AppendAllText(Path.Combine(version, "server.mjs"), "//");
-        var changed = Run(Path.Combine(Bin, Setup), "--extract-for-test \"" + root + "\"", folder);
+        var changed = Extract(folder, root);
         Assert.Equal((1, "Payload verification failed: server.mjs"), (changed.code, changed.error));
     }
 
