@@ -11,11 +11,12 @@ static class Node
 
     private static int Main(string[] args)
     {
+        // The extra element stays null: execvp reads argv up to a null pointer.
         string[] argv = new string[args.Length + 2];
         argv[0] = "node";
         args.CopyTo(argv, 1);
         execvp("node", argv);
-        // execvp returns only when it failed; argv's last element stays null as it requires.
+        // execvp returns only when it failed.
         Console.Error.WriteLine("node could not be started: errno " + Marshal.GetLastWin32Error());
         return 127;
     }
