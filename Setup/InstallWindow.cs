@@ -55,8 +55,8 @@ class InstallWindow : Form {
     string localRoot = testRoot == null ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "IxdaroDesktop") : Path.GetFullPath(testRoot);
     Directory.CreateDirectory(Io(localRoot));
     string fingerprint;
-    using (Stream payloadFingerprint = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip"))
-    using (SHA256 hash = SHA256.Create()) fingerprint = Hex(hash.ComputeHash(payloadFingerprint));
+    using (Stream payload = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip"))
+    using (SHA256 hash = SHA256.Create()) fingerprint = Hex(hash.ComputeHash(payload));
     // The version folder is named by the first 24 hex characters of the payload's SHA-256, so
     // reinstalling the same payload reuses one folder.
     string final = Path.Combine(localRoot, "versions", fingerprint.Substring(0, 24));
